@@ -18,10 +18,22 @@ namespace Python
 
 		private static EmitNoticeHandler emitNotice = new EmitNoticeHandler(EmitNotice);
 
+        /// <summary>
+        /// Called once on the application's UI thread, which then receives the notices.
+        /// </summary>
+        public unsafe static void Start()
+        {
+		    targetDispatcher = Dispatcher.CurrentDispatcher;
+		    AdjustPath();
+		    Module1.Py_Initialize();
+		    // Release the lock so that Run can take it from any thread.
+		    Module1.PyEval_SaveThread();
+        }
+
         public static void Stop()
         {
 		    // Py_Finalize needs the lock held, so take it first.
-		    Module1.PyEval_AcquireLock();
+		    Module1.PyGILState_Ensure();
 			Module1.Py_Finalize();
         }
 
@@ -97,6 +109,11 @@ namespace Python
 			Module1.PyEval_RestoreThread(n);
 		}
 
+		// PyRun_SimpleStringFlags has already printed the traceback and cleared the error.
+		private static void HandleException(string message) {
+			throw new Exception(message);
+		}
+
 		public static void EmitNotice(NoticeEventArgs ev) {
 			// Runs on the dispatcher thread, so handlers may touch UI objects.
 			NoticeEventHandler fo2 = fo;
@@ -138,8 +155,8 @@ namespace Python
 		private unsafe static void AdjustPath() {
 			IntPtr zero = IntPtr.Zero;
 			string path = Directory.GetCurrentDirectory();
-			// Entries are separated by ';', for example "dir;dir\python32.zip".
-			string s = String.Format("{0};{1}", path, Path.Combine(path, "python32.zip"));
+			// Entries are separated by Path.PathSeparator, for example "dir;dir\python32.zip" on Windows.
+			string s = String.Format("{0}{1}{2}", path, Path.PathSeparator, Path.Combine(path, "python32.zip"));
 			zero = IntPtr.Zero;
 			// Py_SetPath takes wide characters, hence the Unicode conversion.
 			System.IntPtr ptr2 = Marshal.StringToHGlobalUni(s);
