@@ -10,6 +10,11 @@ namespace Python
 
 	public enum PyGILState_STATE { PyGILState_LOCKED, PyGILState_UNLOCKED }
 
+	public struct PyMethodDef { public IntPtr ml_name, ml_meth; public int ml_flags; public IntPtr ml_doc; }
+
+	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+	internal unsafe delegate _object* PyCFunction(_object* self, _object* args);
+
 	// The calls into python32, which Python.dll.config maps to libpython off Windows.
 	internal static unsafe class Module1
 	{
@@ -22,6 +27,14 @@ namespace Python
 		[DllImport(Dll)] public static extern _ts* PyEval_SaveThread();
 		[DllImport(Dll)] public static extern void PyEval_RestoreThread(_ts* state);
 		[DllImport(Dll)] public static extern _object* PyImport_ImportModule(sbyte* name);
+		[DllImport(Dll)] public static extern _object* PyCFunction_NewEx(PyMethodDef* ml, _object* self, _object* module);
+		[DllImport(Dll)] public static extern int PyObject_SetAttrString(_object* o, string name, _object* v);
+		[DllImport(Dll)] public static extern int PyArg_ParseTuple(_object* args, string format, sbyte** s, _object** o);
+		[DllImport(Dll)] public static extern int PyDict_Next(_object* dict, IntPtr* pos, _object** key, _object** value);
+		[DllImport(Dll)] public static extern _object* PyObject_Str(_object* o);
+		[DllImport(Dll)] public static extern sbyte* PyUnicode_AsUTF8(_object* unicode);
+		[DllImport(Dll)] public static extern void Py_DecRef(_object* o);
+		[DllImport(Dll)] public static extern _object* Py_BuildValue(string format);
 		[DllImport(Dll)] private static extern int PyRun_SimpleStringFlags(sbyte* command, void* flags);
 		[DllImport(Dll, EntryPoint = "Py_SetPath")] private static extern void SetPath(byte* path);
 

@@ -17,6 +17,7 @@ namespace Python
         private static Dispatcher targetDispatcher;
 
 		private static EmitNoticeHandler emitNotice = new EmitNoticeHandler(EmitNotice);
+		private unsafe static PyCFunction noticeBuiltin = new PyCFunction(NoticeBuiltin);
 
         /// <summary>
         /// Called once on the application's UI thread, which then receives the notices.
@@ -26,6 +27,13 @@ namespace Python
 		    targetDispatcher = Dispatcher.CurrentDispatcher;
 		    AdjustPath();
 		    Module1.Py_Initialize();
+		    _object* builtins = Import("builtins");
+		    PyMethodDef* def = (PyMethodDef*)Marshal.AllocHGlobal(sizeof(PyMethodDef));
+		    *def = new PyMethodDef { ml_name = Marshal.StringToHGlobalAnsi("notice"), ml_meth = Marshal.GetFunctionPointerForDelegate(noticeBuiltin), ml_flags = 1 /* METH_VARARGS */ };
+		    _object* function = Module1.PyCFunction_NewEx(def, null, null);
+		    Module1.PyObject_SetAttrString(builtins, "notice", function);
+		    Module1.Py_DecRef(function);
+		    Module1.Py_DecRef(builtins);
 		    // Release the lock so that Run can take it from any thread.
 		    Module1.PyEval_SaveThread();
         }
@@ -101,12 +109,32 @@ namespace Python
 			_ts* n = Module1.PyEval_SaveThread();
             // BeginInvoke does not wait, so subscribers run later on the UI thread.
             // targetDispatcher must be set before any notice arrives.
-            targetDispatcher.BeginInvoke(emitNotice, new object[]
-			{
-			    new NoticeEventArgs(type, data)
-			});
+            targetDispatcher.BeginInvoke(DispatcherPriority.Normal, emitNotice, new NoticeEventArgs(type, data));
 
 			Module1.PyEval_RestoreThread(n);
+		}
+
+		// A script's notice(type, data): the str() of each key and value of the dict data goes to OnNotice.
+		private unsafe static _object* NoticeBuiltin(_object* self, _object* args) {
+			sbyte* type;
+			_object* dict, key, value;
+			if (Module1.PyArg_ParseTuple(args, "sO", &type, &dict) == 0) {
+			    return null;
+			}
+			Hashtable data = new Hashtable();
+			IntPtr pos = IntPtr.Zero;
+			while (Module1.PyDict_Next(dict, &pos, &key, &value) != 0) {
+			    data[Str(key)] = Str(value);
+			}
+			OnNotice(new string(type), data);
+			return Module1.Py_BuildValue("");
+		}
+
+		private unsafe static string Str(_object* obj) {
+			_object* str = Module1.PyObject_Str(obj);
+			string s = new string(Module1.PyUnicode_AsUTF8(str));
+			Module1.Py_DecRef(str);
+			return s;
 		}
 
 		// PyRun_SimpleStringFlags has already printed the traceback and cleared the error.

@@ -42,7 +42,25 @@ public class RuntimeTests
 	public void RaisingScriptThrowsAndReleasesTheLock()
 	{
 		Assert.Equal("Run: failed", Assert.Throws<Exception>(() => Run("1/0")).Message);
+		Assert.Throws<Exception>(() => Run("notice('x')"));
 		Run("pass");
+	}
+
+	[Fact]
+	public void NoticesReachSubscribersInOrderOnTheUiThread()
+	{
+		string seen = "";
+		NoticeEventHandler removed = (sender, e) => seen += "removed";
+		NoticeEventHandler handler = (sender, e) => seen += e.Type + e["done"] + (sender == null) + (Thread.CurrentThread == ui.Thread) + " ";
+		Runtime.Notice += removed;
+		Runtime.Notice += handler;
+		Runtime.Notice -= removed;
+		Run("notice('progress', {'done': 1})\nnotice('finished', {'done': 2})");
+		ManualResetEvent pumped = new ManualResetEvent(false);
+		ui.BeginInvoke(DispatcherPriority.Normal, new Action(() => pumped.Set()));
+		Assert.True(pumped.WaitOne(10000));
+		Runtime.Notice -= handler;
+		Assert.Equal("progress1TrueTrue finished2TrueTrue ", seen);
 	}
 
 	[Fact]
