@@ -195,6 +195,7 @@ namespace Python
 			}
 
 			Module1.Py_SetPath((char*)zero.ToPointer());
+			Marshal.FreeHGlobal(zero);
 		}
     }
 }
