@@ -13,7 +13,7 @@ namespace Python
 
     public sealed partial class Runtime
     {
-        private static NoticeEventHandler fo;
+        private static NoticeEventHandler notice;
         private static Dispatcher targetDispatcher;
 
 		private static EmitNoticeHandler emitNotice = new EmitNoticeHandler(EmitNotice);
@@ -83,23 +83,23 @@ namespace Python
             [MethodImplAttribute(MethodImplOptions.Synchronized)]
 			add
 			{
-			    fo =(NoticeEventHandler) Delegate.Combine(fo,value);
+			    notice =(NoticeEventHandler) Delegate.Combine(notice,value);
 			}
             [MethodImplAttribute(MethodImplOptions.Synchronized)]
 			remove
 			{
-			    fo = (NoticeEventHandler)Delegate.Remove(fo,value);
+			    notice = (NoticeEventHandler)Delegate.Remove(notice,value);
 			}
 		}
 
-        protected static void raise_Notice(object value0, NoticeEventArgs value1)
+        protected static void raise_Notice(object sender, NoticeEventArgs e)
 		{
 		    // The local copy stops a concurrent remove from nulling the delegate between the check
 		    // and the call.
-		    NoticeEventHandler fo2 = fo;
-			if (fo2 != null)
+		    NoticeEventHandler handler = notice;
+			if (handler != null)
 			{
-			    fo2(value0, value1);
+			    handler(sender, e);
 			}
 		}
 
@@ -144,10 +144,10 @@ namespace Python
 
 		public static void EmitNotice(NoticeEventArgs ev) {
 			// Runs on the dispatcher thread, so handlers may touch UI objects.
-			NoticeEventHandler fo2 = fo;
-			if (fo2 != null)
+			NoticeEventHandler handler = notice;
+			if (handler != null)
 			{
-			    fo2(null, ev);
+			    handler(null, ev);
 			}
 		}
 
