@@ -55,8 +55,7 @@ namespace Python
 			try
 			{
 
-				System.IntPtr ptr2 = Marshal.StringToHGlobalAnsi(source);
-				hglobal = ptr2;
+				hglobal = Marshal.StringToHGlobalAnsi(source);
 				if (hglobal == IntPtr.Zero) {
 				    throw new Exception("Run: failed to convert source");
 
@@ -106,12 +105,12 @@ namespace Python
         public unsafe static void OnNotice(string type, Hashtable data) {
 			// Release the interpreter lock before queuing so the UI thread can take it while this
 			// script thread waits; it is restored before returning to the script.
-			_ts* n = Module1.PyEval_SaveThread();
+			_ts* state = Module1.PyEval_SaveThread();
             // BeginInvoke does not wait, so subscribers run later on the UI thread.
             // targetDispatcher must be set before any notice arrives.
             targetDispatcher.BeginInvoke(DispatcherPriority.Normal, emitNotice, new NoticeEventArgs(type, data));
 
-			Module1.PyEval_RestoreThread(n);
+			Module1.PyEval_RestoreThread(state);
 		}
 
 		// A script's notice(type, data): the str() of each key and value of the dict data goes to OnNotice.
@@ -157,19 +156,18 @@ namespace Python
 			try
 			{
 
-				System.IntPtr ptr2 = Marshal.StringToHGlobalAnsi(name);
-				hglobal = ptr2;
+				hglobal = Marshal.StringToHGlobalAnsi(name);
 				if (hglobal == IntPtr.Zero) {
 				    throw new Exception("Import: failed to convert name");
 
 				}
 
 	    		// The returned module is a new reference that the caller owns.
-	    		_object* obj2 = Module1.PyImport_ImportModule((sbyte*)hglobal.ToPointer());
-				if (obj2 == null) {
+	    		_object* module = Module1.PyImport_ImportModule((sbyte*)hglobal.ToPointer());
+				if (module == null) {
 				    throw new Exception("Import: failed to import module");
 				}
-				return obj2;
+				return module;
 			}
 			finally
 			{
@@ -181,21 +179,19 @@ namespace Python
 		}
 
 		private unsafe static void AdjustPath() {
-			IntPtr zero = IntPtr.Zero;
+			IntPtr hglobal = IntPtr.Zero;
 			string path = Directory.GetCurrentDirectory();
 			// Entries are separated by Path.PathSeparator, for example "dir;dir\python32.zip" on Windows.
 			string s = String.Format("{0}{1}{2}", path, Path.PathSeparator, Path.Combine(path, "python32.zip"));
-			zero = IntPtr.Zero;
 			// Py_SetPath takes wide characters, hence the Unicode conversion.
-			System.IntPtr ptr2 = Marshal.StringToHGlobalUni(s);
-			zero = ptr2;
-			if (ptr2 == IntPtr.Zero) {
+			hglobal = Marshal.StringToHGlobalUni(s);
+			if (hglobal == IntPtr.Zero) {
 			    throw new Exception("CLRToPyString: failed to derive pointer");
 
 			}
 
-			Module1.Py_SetPath((char*)zero.ToPointer());
-			Marshal.FreeHGlobal(zero);
+			Module1.Py_SetPath((char*)hglobal.ToPointer());
+			Marshal.FreeHGlobal(hglobal);
 		}
     }
 }
